@@ -84,7 +84,7 @@ internal static class Launcher {
 
     static int RunSimulator(ProcessStartInfo start, string[] args) {
         var preferred = 8775;
-        if (args.Length > 1 || args.Length == 1 && (!int.TryParse(args[0], out preferred) || preferred < 1 || preferred > 65535))
+        if (args.Length > 1 || args.Length == 1 && (!int.TryParse(args[0], out preferred) || preferred < 1 || preferred > IPEndPoint.MaxPort))
             throw new ArgumentException("포트는 1부터 65535 사이의 숫자 하나로 지정하세요.");
         // An explicit port is used as given. Only the default may fall back to another port.
         if (args.Length == 0) preferred = AvailablePort(preferred);
